@@ -88,7 +88,7 @@ public sealed class LauncherWindow : Window {
         Put(summary, 40, 162, 400, 80);
         var project = Button("Читать новость  →");
         Put(project, 40, 253, 170, 32);
-        project.Click += (_, _) => MacPlatform.Open("https://project.example/#project-news");
+        project.Click += (_, _) => MacPlatform.Open(UpdateService.Site + "#project-news");
 
         var close = Button("×");
         close.BorderThickness = new Avalonia.Thickness(0);
@@ -391,7 +391,7 @@ public sealed class LauncherWindow : Window {
         // sees Complete.
         if (finished is { } done && DateTime.UtcNow >= done) {
             timer.Stop();
-            MacPlatform.Open("https://project.example/");
+            MacPlatform.Open(UpdateService.Site);
             Close();
             return;
         }
@@ -422,7 +422,7 @@ public sealed class LauncherWindow : Window {
     private async Task LoadNews() {
         try {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-            var news = await http.GetStringAsync("https://project.example/news.json", closing.Token);
+            var news = await http.GetStringAsync(UpdateService.Site + "news.json", closing.Token);
             using var doc = JsonDocument.Parse(news);
             var article = doc.RootElement.GetProperty("articles");
             if (article.GetArrayLength() == 0) {
@@ -438,7 +438,7 @@ public sealed class LauncherWindow : Window {
             // Only paths under /assets/ without ".." are fetched, so the image always comes from
             // the project host rather than any URL in the news feed.
             if (image?.StartsWith("/assets/", StringComparison.Ordinal) == true && !image.Contains("..")) {
-                await using var imageStream = new MemoryStream(await http.GetByteArrayAsync(new Uri(new Uri("https://project.example"), image), closing.Token));
+                await using var imageStream = new MemoryStream(await http.GetByteArrayAsync(new Uri(new Uri(UpdateService.Site), image), closing.Token));
                 var imported = new Bitmap(imageStream);
                 // The new bitmap is shown before the old one is disposed, so the Image never holds
                 // a disposed source.
