@@ -65,7 +65,7 @@ public sealed class Sandbox : IAsyncDisposable {
     public async ValueTask DisposeAsync() {
         window?.Close();
         if (MacPlatform.Running(Addon)) {
-            await MacPlatform.Stop(Addon, default);
+            await MacPlatform.Stop(Addon, new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token);
         }
         listener.Close();
         Directory.Delete(Home, true);

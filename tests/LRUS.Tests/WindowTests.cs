@@ -29,7 +29,7 @@ public sealed class WindowTests {
         await using var sandbox = new Sandbox();
         var window = sandbox.Open();
         await Until(() => Launched(window, sandbox));
-        await MacPlatform.Stop(sandbox.Addon, default);
+        await MacPlatform.Stop(sandbox.Addon, new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token);
         Click(window, "Запустить мод");
         await Until(() => Shows(window, "Готово. Озвучка работает в фоне."));
     }
