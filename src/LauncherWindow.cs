@@ -276,7 +276,12 @@ public sealed class LauncherWindow : Window {
         // afterwards Addon would point to the new folder and the old process could no longer be
         // addressed.
         if (next != addons && MacPlatform.Running(Addon)) {
-            await MacPlatform.Stop(Addon, closing.Token);
+            SetBusy(true);
+            try {
+                await MacPlatform.Stop(Addon, closing.Token);
+            } finally {
+                SetBusy(false);
+            }
         }
         addons = next;
         Directory.CreateDirectory(MacPlatform.Data);
@@ -388,11 +393,14 @@ public sealed class LauncherWindow : Window {
         }
         // After completion the window waits about two seconds so the "ready" text is visible, then
         // opens the project page and closes; finished is only set once, on the first tick that
-        // sees Complete.
+        // sees Complete, and the ticks until then leave the progress alone.
         if (finished is { } done && DateTime.UtcNow >= done) {
             timer.Stop();
             MacPlatform.Open(UpdateService.Site);
             Close();
+            return;
+        }
+        if (finished is not null) {
             return;
         }
         try {
