@@ -432,17 +432,17 @@ public sealed class LauncherWindow : Window {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
             var news = await http.GetStringAsync(UpdateService.Site + "news.json", closing.Token);
             using var doc = JsonDocument.Parse(news);
-            var article = doc.RootElement.GetProperty("articles");
-            if (article.GetArrayLength() == 0) {
+            var articles = doc.RootElement.GetProperty("articles");
+            if (articles.GetArrayLength() == 0) {
                 return;
             }
-            var a = article[0];
-            title.Text = a.GetProperty("title").GetString();
-            summary.Text = a.GetProperty("summary").GetString();
-            if (a.TryGetProperty("publishedAt", out var publishedAt) && DateTimeOffset.TryParse(publishedAt.GetString(), out var published)) {
+            var article = articles[0];
+            title.Text = article.GetProperty("title").GetString();
+            summary.Text = article.GetProperty("summary").GetString();
+            if (article.TryGetProperty("publishedAt", out var publishedAt) && DateTimeOffset.TryParse(publishedAt.GetString(), out var published)) {
                 date.Text = "НОВОСТИ ПРОЕКТА · " + published.ToString("d MMMM yyyy", new System.Globalization.CultureInfo("ru-RU")).ToUpperInvariant();
             }
-            var image = a.GetProperty("image").GetString();
+            var image = article.GetProperty("image").GetString();
             // Only paths under /assets/ without ".." are fetched, so the image always comes from
             // the project host rather than any URL in the news feed.
             if (image?.StartsWith("/assets/", StringComparison.Ordinal) == true && !image.Contains("..")) {
