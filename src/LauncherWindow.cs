@@ -1,7 +1,6 @@
 namespace LRUS;
 
 using System.Text.Json;
-using System.Net.Http;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -218,7 +217,7 @@ public sealed class LauncherWindow : Window {
     }
 
     private static Button Button(string text) {
-        var button = new Button {
+        return new Button {
             Content = text,
             Foreground = Gold,
             Background = Brush.Parse("#111214"),
@@ -230,7 +229,6 @@ public sealed class LauncherWindow : Window {
             VerticalContentAlignment = VerticalAlignment.Center,
             Padding = new Avalonia.Thickness(6, 2),
         };
-        return button;
     }
 
     private void Put(Control c, double x, double y, double w, double h) {
@@ -418,7 +416,7 @@ public sealed class LauncherWindow : Window {
             audio.Value = state.Percent;
             audioLabel.Text = state.Total > 0 ? $"Реплики {state.Current:N0} / {state.Total:N0}" : "Реплики";
             status.Text = state.Label;
-            if (state.Complete && finished is null) {
+            if (state.Complete) {
                 status.Text = "Готово. Озвучка работает в фоне.";
                 finished = DateTime.UtcNow.AddSeconds(2);
             } else if (DateTime.UtcNow - File.GetLastWriteTimeUtc(file) > TimeSpan.FromSeconds(45)) {

@@ -1,7 +1,6 @@
 namespace LRUS;
 
 using System.IO.Compression;
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 
