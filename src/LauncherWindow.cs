@@ -1,6 +1,7 @@
 namespace LRUS;
 
 using System.Text.Json;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -12,7 +13,7 @@ public sealed class LauncherWindow : Window {
     private readonly Canvas canvas = new() { Width = 1080, Height = 360 };
     private readonly TextBlock title = Text("Новая глава знакомого мира", 28, White);
     private readonly TextBlock summary = Text("Русская локализация и озвучка The Elder Scrolls Online.", 14, White);
-    private readonly TextBlock date = Text("НОВОСТИ ПРОЕКТА", 10.0, Gold);
+    private readonly TextBlock date = Text("НОВОСТИ ПРОЕКТА", 10, Gold);
     private readonly TextBlock status = Text("Проверяем обновления…", 11, White);
     private readonly TextBlock modLabel = Text("Обновление мода · 0%", 11, White);
     private readonly TextBlock audioLabel = Text("Реплики · 0%", 11, White);
@@ -24,7 +25,7 @@ public sealed class LauncherWindow : Window {
     private readonly Button launch = Button("Запустить мод");
     private readonly Button logs = Button("Лог");
     private readonly Button stop = Button("Остановить");
-    private readonly Image cover = new() { Stretch = Avalonia.Media.Stretch.UniformToFill };
+    private readonly Image cover = new() { Stretch = Stretch.UniformToFill };
     private readonly CancellationTokenSource closing = new();
     private readonly DispatcherTimer timer = new() { Interval = TimeSpan.FromMilliseconds(500) };
     private string addons;
@@ -47,7 +48,7 @@ public sealed class LauncherWindow : Window {
         SystemDecorations = SystemDecorations.None;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Background = Brush.Parse("#111214");
-        Content = new Viewbox { Stretch = Avalonia.Media.Stretch.Uniform, Child = canvas };
+        Content = new Viewbox { Stretch = Stretch.Uniform, Child = canvas };
 
         Put(cover, 0, 0, 1080, 300);
         try {
@@ -56,8 +57,8 @@ public sealed class LauncherWindow : Window {
         } catch { }
         Put(new Border {
             Background = new LinearGradientBrush {
-                StartPoint = new Avalonia.RelativePoint(0, 0, Avalonia.RelativeUnit.Relative),
-                EndPoint = new Avalonia.RelativePoint(1, 0, Avalonia.RelativeUnit.Relative),
+                StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
+                EndPoint = new RelativePoint(1, 0, RelativeUnit.Relative),
                 GradientStops = {
                     new GradientStop(Color.Parse("#F008090B"), 0),
                     new GradientStop(Color.Parse("#2008090B"), 1),
@@ -66,14 +67,14 @@ public sealed class LauncherWindow : Window {
         }, 0, 0, 1080, 300);
         Put(new Border {
             BorderBrush = Brush.Parse("#6C5E3F"),
-            BorderThickness = new Avalonia.Thickness(1),
+            BorderThickness = new Thickness(1),
             IsHitTestVisible = false,
         }, 0, 0, 1080, 360);
         Put(
             new Border {
                 Background = Brush.Parse("#111214"),
                 BorderBrush = Brush.Parse("#51462E"),
-                BorderThickness = new Avalonia.Thickness(0, 1, 0, 0),
+                BorderThickness = new Thickness(0, 1, 0, 0),
             },
             1,
             300,
@@ -90,7 +91,7 @@ public sealed class LauncherWindow : Window {
         project.Click += (_, _) => MacPlatform.Open(UpdateService.Site + "#project-news");
 
         var close = Button("×");
-        close.BorderThickness = new Avalonia.Thickness(0);
+        close.BorderThickness = new Thickness(0);
         close.FontSize = 22;
         Put(close, 1031, 13, 32, 32);
         close.Click += (_, _) => Close();
@@ -98,7 +99,7 @@ public sealed class LauncherWindow : Window {
             new Border {
                 Background = Brush.Parse("#EE0E0F12"),
                 BorderBrush = Brush.Parse("#4D4634"),
-                BorderThickness = new Avalonia.Thickness(1),
+                BorderThickness = new Thickness(1),
             },
             732,
             174,
@@ -222,12 +223,12 @@ public sealed class LauncherWindow : Window {
             Foreground = Gold,
             Background = Brush.Parse("#111214"),
             BorderBrush = Brush.Parse("#5B5038"),
-            BorderThickness = new Avalonia.Thickness(1),
-            CornerRadius = new Avalonia.CornerRadius(0),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(0),
             FontSize = 12,
             HorizontalContentAlignment = HorizontalAlignment.Center,
             VerticalContentAlignment = VerticalAlignment.Center,
-            Padding = new Avalonia.Thickness(6, 2),
+            Padding = new Thickness(6, 2),
         };
     }
 
